@@ -233,7 +233,7 @@ namespace TaldeVan {
                 if (loi != null) { r.SendJson(new JObj { ["ok"] = false, ["loi"] = loi }, "Cache-Control", "no-store"); return; }
                 if (rp != null) Games.Vao(rp);
                 AppS.RetryNow.Set();
-                JObj v = AppS.Ui != null ? AppS.Ui.WinApply(q.Q("muc") ?? "0", q.Q("nen"), rp) : null;
+                object v = AppS.Ui != null ? AppS.Ui.WinApply(q.Q("muc") ?? "0", q.Q("nen"), rp) : null;
                 JObj resp = new JObj { ["ok"] = v != null, ["vung"] = v };
                 if (rp != null) resp["url"] = rp.Str("url");
                 r.SendJson(resp, "Cache-Control", "no-store"); return;

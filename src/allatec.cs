@@ -570,7 +570,7 @@ namespace TaldeVan
             lock (lk)
             {
                 Ma m = DocMa();
-                if (m == null) { JObj tr = Loi("Bạn hãy đăng nhập."); tr["relogin"] = true; return tr; }
+                if (m == null) { JObj no = Loi("Bạn hãy đăng nhập."); no["relogin"] = true; return no; }
                 JObj goi = new JObj();
                 goi["device_token"] = m.T;
                 goi["game"] = GAME;
