@@ -20,6 +20,7 @@ namespace TaldeVan.Stubs
             {
                 int li = Array.IndexOf(a, "--launcher");
                 NguonMau.Ghi(a[1], uint.Parse(a[2]), Arg(a, "--web"), li > 0 ? a[li + 1] : null, li > 0 ? a[li + 2] : null);
+                Console.WriteLine("nguồn mẫu bản " + a[2] + " ở " + a[1] + " · khoa_ky " + NguonMau.KhoaCongKhai);
                 return 0;
             }
             if (a.Length >= 3 && a[0] == "tinh") { MayTinh.Chay(a[1], int.Parse(a[2])); Thread.Sleep(Timeout.Infinite); }

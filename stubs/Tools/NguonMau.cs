@@ -191,7 +191,7 @@ namespace TaldeVan.Stubs
             }
             Ky(latest);
             File.WriteAllText(Path.Combine(outDir, "latest.json"), TaldeVan.Json.DumpPretty(latest, 2), new UTF8Encoding(false));
-            Console.WriteLine("nguồn mẫu bản " + build + " ở " + outDir + " · khoa_ky " + KhoaCongKhai);
+
         }
 
         static byte[] Header(byte kind, uint build, ulong n)
