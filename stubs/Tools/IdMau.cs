@@ -12,17 +12,15 @@ namespace TaldeVan.Stubs
 {
     static class IdMau
     {
-        sealed class TaiKhoan { public string Mk, Ma2; public bool Khoa; }
+        sealed class TaiKhoan { public string Mk, Ma2; public bool Khoa, KhongVe; }
 
-        // Tài khoản thử: tên → mật khẩu, mã 2 lớp (nếu có), khoá.
+        // Tài khoản thử: tên → mật khẩu, mã 2 lớp (nếu có), khoá; "an" đăng nhập kiểu cũ (không kèm vé).
         static readonly Dictionary<string, TaiKhoan> tk = new Dictionary<string, TaiKhoan>(StringComparer.OrdinalIgnoreCase)
         {
-            { "an", new TaiKhoan { Mk = "matkhau-an" } },
+            { "an", new TaiKhoan { Mk = "matkhau-an", KhongVe = true } },
             { "binh", new TaiKhoan { Mk = "matkhau-binh", Ma2 = "246810" } },
             { "khoa", new TaiKhoan { Mk = "matkhau-khoa", Khoa = true } },
         };
-        static readonly Dictionary<string, string> ma = new Dictionary<string, string>(StringComparer.Ordinal);   // mã thiết bị → tên
-        static readonly Queue<DateTime> goiGan = new Queue<DateTime>();
         const int TOI_DA_10S = 20;
 
         static string Ngau(int n, string bang)
@@ -50,6 +48,8 @@ namespace TaldeVan.Stubs
 
         public static HttpListener Chay(int port)
         {
+            var ma = new Dictionary<string, string>(StringComparer.Ordinal);   // mã thiết bị → tên
+            var goiGan = new Queue<DateTime>();
             return Http.Nghe(port, c =>
             {
                 var p = c.Request.Url.AbsolutePath;
@@ -78,7 +78,9 @@ namespace TaldeVan.Stubs
                         string cu;
                         if (t == null || !ma.TryGetValue(t, out cu) || !string.Equals(cu, u, StringComparison.OrdinalIgnoreCase))
                             ma[t = Ngau(40, CHU_SO + "_-")] = u;
-                        Http.Json(c, 200, Ve(u, t)); return;
+                        var ok = Ve(u, t);
+                        if (a.KhongVe) { ok.Remove("ticket"); ok["mode"] = "password"; }
+                        Http.Json(c, 200, ok); return;
                     }
                     if (p.EndsWith("/ticket", StringComparison.Ordinal))
                     {

@@ -25,6 +25,13 @@ namespace TaldeVan.Tests
 
     static class Chung
     {
+        // Như Program.Chay: hai assembly WebView2 nạp từ tài nguyên nhúng qua Program.Resolve.
+        static Chung()
+        {
+            var m = typeof(Program).GetMethod("Resolve", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            AppDomain.CurrentDomain.AssemblyResolve += (ResolveEventHandler)Delegate.CreateDelegate(typeof(ResolveEventHandler), m);
+        }
+
         public static string Exe { get { return typeof(Program).Assembly.Location; } }
 
         public static string ThuMuc()
