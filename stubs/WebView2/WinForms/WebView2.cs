@@ -10,9 +10,10 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        readonly TextBox chu = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both };
+        readonly TextBox chu = new TextBox { Multiline = true, AutoSize = false, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical };
 
         public WebView2() { Controls.Add(chu); }
+        protected override void OnLayout(LayoutEventArgs e) { base.OnLayout(e); chu.Bounds = ClientRectangle; }
 
         public CoreWebView2 CoreWebView2 { get; private set; }
         public double ZoomFactor { get; set; } = 1.0;
