@@ -110,6 +110,9 @@ namespace TaldeVan.Tests
         [Fact]
         public void LatestTatTuXaVaLucCuKhongBoTat()
         {
+            // Không có «allatec» trong client.json: máy chủ game nội bộ thì tắt, công khai thì bật.
+            Chung.Moi(new JObj { ["may_chu"] = "http://127.0.0.1:1" });
+            Assert.False(Id("cfg").Truthy("bat"));
             Chung.Moi(new JObj { ["may_chu"] = "https://may-chu.taldevan.test" });
             long luc = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 100000;
             Assert.True(Id("cfg").Truthy("bat"));

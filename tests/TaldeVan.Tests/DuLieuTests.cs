@@ -100,6 +100,7 @@ namespace TaldeVan.Tests
             Assert.Equal("bytes 40-59/" + all.Length, r.H["Content-Range"]);
             Assert.Equal(416, Chung.Goi("GET", "/css/game.css", null, "Range", "bytes=" + all.Length + "-").Ma);
             Assert.Equal(8192, Chung.Goi("GET", "/IMG/LOGO.PNG").Than.Length);
+            Assert.Equal(css.Chu, Chung.Goi("GET", "/js/%2E%2E//css/./game.css").Chu);
             var h = Chung.Goi("HEAD", "/media/intro.bin");
             Assert.Equal(0, h.Than.Length);
             Assert.Equal((300 * 1024).ToString(), h.H["Content-Length"]);
@@ -155,6 +156,49 @@ namespace TaldeVan.Tests
             Assert.Equal("play.html", dong[1].Split('\t')[0]);
             Assert.Equal(Blake2b.Hex(Blake2b.Hash(AppS.R.Read("play.html"), 16)), dong[1].Split('\t')[4]);
             Assert.True(dong.Last().StartsWith("#xong\t6\t"), string.Join("\n", dong));
+        }
+
+        [Fact]
+        public void NguonDauKhongTraLoiThiDungNguonSau()
+        {
+            var cdn = new System.Collections.Generic.List<object> { "http://127.0.0.1:" + Chung.CongTrong(), Chung.Nguon(100) };
+            Chung.Moi(Chung.CfgNguon(cdn));
+            Assert.Equal("san_sang", Chung.Cai());
+            Assert.Contains("đọc latest.json ở http://127.0.0.1", Chung.Log);
+        }
+
+        [Fact]
+        public void LatestCuHonHoacDoiLauncherMoiHon()
+        {
+            var nguon = Chung.Nguon(100);
+            Chung.Moi(Chung.CfgNguon(nguon));
+            Assert.Equal("san_sang", Chung.Cai());
+            var f = Path.Combine(nguon, "latest.json");
+            var l = (JObj)Json.Parse(File.ReadAllText(f));
+            Action<string, object> doi = (k, v) => { l[k] = v; Stubs.NguonMau.Ky(l); File.WriteAllText(f, Json.Dump(l)); };
+            doi("luc", l.Long("luc", 0) - 100);
+            Updater.UpdateThread();
+            Assert.Equal("san_sang", St.Buoc);
+            Assert.Contains("latest.json cũ hơn bản đã nhận", Chung.Log);
+            doi("client_toi_thieu", "0.5.0");
+            Updater.UpdateThread();
+            Assert.Equal("loi", St.Buoc);
+            Assert.StartsWith("Có bản launcher mới, bản này đã cũ.", St.Get().Str("loi"));
+            Assert.True(St.Get().Truthy("choi_duoc"));
+        }
+
+        [Fact]
+        public void ManhNhomSaiBamThi503()
+        {
+            var nguon = Chung.Nguon(100);
+            var g = Directory.GetFiles(Path.Combine(nguon, "data"), "gv*.solvono").Single();
+            var d = File.ReadAllBytes(g); d[100] ^= 1; File.WriteAllBytes(g, d);
+            Chung.Moi(Chung.CfgNguon(nguon));
+            Assert.Equal("san_sang", Chung.Cai());
+            Assert.Equal(503, Chung.Goi("GET", "/gv/ban.png").Ma);
+            Assert.Contains("ảnh tải về sai băm", Chung.Log);
+            Assert.Equal(200, Chung.Goi("GET", "/gv/phong.json").Ma);
+            Assert.True(Chung.Cho(() => (Chung.Goi("GET", "/__nh/goi").J.Obj("gv").Str("loi") ?? "").Length > 0));
         }
 
         [Fact]
