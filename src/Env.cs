@@ -63,14 +63,8 @@ namespace TaldeVan
             TmpGv = Path.Combine(dir, "tmp_gv");
         }
 
-        // Giá trị sau cờ, như Program.Arg: null khi không có, "" khi cờ cuối hoặc theo sau là cờ khác.
-        public static string Arg(string name)
-        {
-            int i = Array.IndexOf(Args, name);
-            if (i < 0) return null;
-            if (i + 1 >= Args.Length || Args[i + 1].StartsWith("--")) return "";
-            return Args[i + 1];
-        }
+        // Giá trị sau cờ của dòng lệnh đã nhận, theo Program.Arg.
+        public static string Arg(string name) { return Program.Arg(Args, name); }
 
         public static bool Flag(string name) { return Array.IndexOf(Args, name) >= 0; }
 

@@ -24,7 +24,7 @@ namespace TaldeVan
         /// another "--" token, otherwise the next token. Only the first occurrence of the flag
         /// counts.
         /// </summary>
-        private static string Arg(string[] a, string name)
+        internal static string Arg(string[] a, string name)
         {
             int i = Array.IndexOf(a, name);
             if (i < 0) return null;

@@ -191,8 +191,7 @@ namespace TaldeVan.Tests
         public void ManhNhomSaiBamThi503()
         {
             var nguon = Chung.Nguon(100);
-            var g = Directory.GetFiles(Path.Combine(nguon, "data"), "gv*.solvono").Single();
-            var d = File.ReadAllBytes(g); d[100] ^= 1; File.WriteAllBytes(g, d);
+            HongTap(nguon, "gv*.solvono", 100);
             Chung.Moi(Chung.CfgNguon(nguon));
             Assert.Equal("san_sang", Chung.Cai());
             Assert.Equal(503, Chung.Goi("GET", "/gv/ban.png").Ma);
@@ -218,8 +217,7 @@ namespace TaldeVan.Tests
         public void TapSaiBamTaiLaiRoiBaoLoi()
         {
             var nguon = Chung.Nguon(100);
-            var b = Directory.GetFiles(Path.Combine(nguon, "data"), "b*.solvono").Single();
-            var d = File.ReadAllBytes(b); d[500] ^= 1; File.WriteAllBytes(b, d);
+            HongTap(nguon, "b*.solvono", 500);
             Chung.Moi(Chung.CfgNguon(nguon));
             Assert.Contains("bị hỏng hai lần liền", Goi_Cai_ChoThuLai().Str("loi"));
             Assert.Equal(2, Chung.Log.Split('\n').Count(x => x.Contains("tải về sai băm, tải lại")));
@@ -230,6 +228,13 @@ namespace TaldeVan.Tests
         {
             Chung.Moi(Chung.CfgNguon("http://127.0.0.1:" + Chung.CongTrong()));
             Assert.Equal("Máy chủ tải từ chối kết nối. Tự thử lại sau 5 giây.", Goi_Cai_ChoThuLai().Str("loi"));
+        }
+
+        // Đổi một byte của tập trong nguồn, giữ nguyên cỡ.
+        static void HongTap(string nguon, string mau, int at)
+        {
+            var f = Directory.GetFiles(Path.Combine(nguon, "data"), mau).Single();
+            var d = File.ReadAllBytes(f); d[at] ^= 1; File.WriteAllBytes(f, d);
         }
 
         // Lỗi mạng: vòng cập nhật báo lỗi cho người dùng rồi đếm ngược để tự thử lại; vào game thì thôi.
