@@ -13,6 +13,13 @@ cp stubs/client.json bin/Debug/net48/client.json
 mono "$T" tinh "$NGUON" 8180 & p1=$!
 mono "$T" game stubs/game 8160 & p2=$!
 mono "$T" id 8170 & p3=$!
-trap 'kill $p1 $p2 $p3 2>/dev/null' EXIT
+D=$(mktemp)
+Xvfb -displayfd 3 -screen 0 1920x1080x24 -nolisten tcp 3>"$D" 2>/dev/null & px=$!
+trap 'kill $p1 $p2 $p3 $px 2>/dev/null; rm -f "$D"' EXIT
 sleep 1
-xvfb-run -a -s "-screen 0 1920x1080x24" env MONO_IOMAP=all mono "$EXE" "$@"
+while [ ! -s "$D" ]; do kill -0 $px; sleep 0.2; done
+# Launcher mở trong nhóm tiến trình riêng; bản nó mở lại (sau cập nhật, sau đăng xuất) ở cùng nhóm,
+# nên màn hình và các bản thay thế còn chạy tới khi nhóm không còn tiến trình nào.
+DISPLAY=:$(cat "$D") MONO_IOMAP=all setsid mono "$EXE" "$@" & pl=$!
+wait $pl || :
+while kill -0 -- -$pl 2>/dev/null; do sleep 1; done
