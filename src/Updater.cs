@@ -68,7 +68,7 @@ namespace TaldeVan
             };
         }
 
-        static void WriteBlk(Stream s, ushort vol, byte codec, byte cls, uint first, uint n,
+        internal static void WriteBlk(Stream s, ushort vol, byte codec, byte cls, uint first, uint n,
                              ulong off, uint stored, uint raw)
         {
             var w = new BinaryWriter(s);
@@ -246,7 +246,7 @@ namespace TaldeVan
                     (extra + needRaw) / 1e9, free / 1e9));
         }
 
-        static byte[] Header(byte kind, uint build, ulong n)
+        internal static byte[] Header(byte kind, uint build, ulong n)
         {
             byte[] h = new byte[32];
             h[0] = (byte)'C'; h[1] = (byte)'M'; h[2] = (byte)'A'; h[3] = (byte)'T';
@@ -258,7 +258,7 @@ namespace TaldeVan
             return h;
         }
 
-        static void WriteIndexFile(string p, uint build, List<KeyValuePair<string, byte[]>> S)
+        internal static void WriteIndexFile(string p, uint build, List<KeyValuePair<string, byte[]>> S)
         {
             var ms = new MemoryStream();
             foreach (var s in S)

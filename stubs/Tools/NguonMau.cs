@@ -17,15 +17,9 @@ namespace TaldeVan.Stubs
     {
         // Khoá ký riêng của nguồn mẫu (không phải khoá phát hành của launcher).
         static readonly byte[] Bi = TaldeVan.Blake2b.Hash(Encoding.UTF8.GetBytes("TaldeVan nguồn tải mẫu"), 32);
-        public static string KhoaCongKhai
-        {
-            get
-            {
-                var pk = new byte[32];
-                Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.GeneratePublicKey(Bi, 0, pk, 0);
-                return TaldeVan.Blake2b.Hex(pk);
-            }
-        }
+        static readonly byte[] Pk = KhoaCong();
+        static byte[] KhoaCong() { var pk = new byte[32]; Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.GeneratePublicKey(Bi, 0, pk, 0); return pk; }
+        public static string KhoaCongKhai { get { return TaldeVan.Blake2b.Hex(Pk); } }
 
         // Ký latest.json trên Json.Dump(thân, true), bỏ khoá "ky".
         public static void Ky(JObj latest)
@@ -33,9 +27,8 @@ namespace TaldeVan.Stubs
             var than = new JObj();
             foreach (var kv in latest) if (kv.Key != "ky") than[kv.Key] = kv.Value;
             var m = Encoding.UTF8.GetBytes(TaldeVan.Json.Dump(than, true));
-            var pk = new byte[32]; var sig = new byte[64];
-            Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.GeneratePublicKey(Bi, 0, pk, 0);
-            Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Sign(Bi, 0, pk, 0, m, 0, m.Length, sig, 0);
+            var sig = new byte[64];
+            Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Sign(Bi, 0, Pk, 0, m, 0, m.Length, sig, 0);
             latest["ky"] = Convert.ToBase64String(sig);
         }
 
@@ -83,9 +76,7 @@ namespace TaldeVan.Stubs
                 var raw = manh.SelectMany(m => m).ToArray();
                 var st = codec == 0 ? raw : NenLzma2(raw);
                 long off = taps[v].D.Position; taps[v].D.Write(st, 0, st.Length);
-                var w = new BinaryWriter(blk[c]);
-                w.Write((ushort)v); w.Write(codec); w.Write((byte)c); w.Write(first); w.Write((uint)manh.Length);
-                w.Write((ulong)off); w.Write((uint)st.Length); w.Write((uint)raw.Length);
+                Updater.WriteBlk(blk[c], (ushort)v, codec, (byte)c, first, (uint)manh.Length, (ulong)off, (uint)st.Length, (uint)raw.Length);
                 if (taps[v].Nhom) { var h = new BinaryWriter(lzhk); h.Write((byte)c); h.Write(first); h.Write(TaldeVan.Blake2b.Hash(st, 8)); }
                 return Enumerable.Range(0, manh.Length).Select(i => (uint)c << 29 | (first + (uint)i)).ToArray();
             };
@@ -137,7 +128,7 @@ namespace TaldeVan.Stubs
                 var body = taps[v].D.ToArray().Skip(32).ToArray();
                 var ten = taps[v].Tien + TaldeVan.Blake2b.Hex(TaldeVan.Blake2b.Hash(body, 4)) + ".solvono";
                 var f = taps[v].D.ToArray();
-                Buffer.BlockCopy(Header((byte)taps[v].Loai[0], build, (ulong)body.Length), 0, f, 0, 32);
+                Buffer.BlockCopy(Updater.Header((byte)taps[v].Loai[0], build, (ulong)body.Length), 0, f, 0, 32);
                 File.WriteAllBytes(Path.Combine(data, ten), f);
                 var t = new JObj { ["ten"] = ten, ["loai"] = taps[v].Loai, ["co"] = (long)f.Length, ["b2"] = TaldeVan.Blake2b.Hex(TaldeVan.Blake2b.Hash(body, 16)) };
                 if (taps[v].Nhom) { t["nhom"] = true; gvByte += f.Length; }
@@ -160,11 +151,9 @@ namespace TaldeVan.Stubs
             for (int c = 0; c < 3; c++) sec("CLN" + c, u32(cln[c]));
             for (int c = 0; c < 3; c++) sec("BLK" + c, blk[c].ToArray());
             sec("BLOC", bloc.ToArray()); sec("LZHB", lzhb.ToArray()); sec("LZHK", lzhk.ToArray());
-            var ms = new MemoryStream();
-            foreach (var s in S) { ms.Write(Encoding.ASCII.GetBytes(s.Key), 0, 4); ms.Write(BitConverter.GetBytes((ulong)s.Value.Length), 0, 8); ms.Write(s.Value, 0, s.Value.Length); }
-            var xz = XzWriter.Stored(ms.ToArray());
-            var idx = Header((byte)'I', build, (ulong)xz.Length).Concat(xz).ToArray();
-            File.WriteAllBytes(Path.Combine(data, "index.solvono"), idx);
+            var ip = Path.Combine(data, "index.solvono");
+            Updater.WriteIndexFile(ip, build, S);
+            var idx = File.ReadAllBytes(ip);
 
             var latest = new JObj
             {
@@ -192,16 +181,6 @@ namespace TaldeVan.Stubs
             Ky(latest);
             File.WriteAllText(Path.Combine(outDir, "latest.json"), TaldeVan.Json.DumpPretty(latest, 2), new UTF8Encoding(false));
 
-        }
-
-        static byte[] Header(byte kind, uint build, ulong n)
-        {
-            var h = new byte[32];
-            Encoding.ASCII.GetBytes("CMAT").CopyTo(h, 0);
-            h[4] = 2; h[5] = kind;
-            BitConverter.GetBytes(build).CopyTo(h, 8);
-            BitConverter.GetBytes(n).CopyTo(h, 12);
-            return h;
         }
     }
 }
