@@ -39,9 +39,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        static string loaderDir;
         public string UserDataFolder { get; private set; }
-        public static void SetLoaderDllFolderPath(string folderPath) { loaderDir = folderPath; }
+        // Bản thay thế không nạp WebView2Loader.dll nào.
+        public static void SetLoaderDllFolderPath(string folderPath) { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null,
             CoreWebView2EnvironmentOptions options = null)
@@ -93,7 +93,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly Action<Action> onUi;
         readonly Action<string> show;
-        readonly List<string> scripts = new List<string>();
+        int soScript;
 
         // onUi: chạy việc trên luồng giao diện; show: hiện chữ của trang.
         public CoreWebView2(Action<Action> onUi, Action<string> show) { this.onUi = onUi; this.show = show; }
@@ -112,8 +112,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            scripts.Add(javaScript);
-            return Task.FromResult("nh" + scripts.Count);
+            return Task.FromResult("nh" + Interlocked.Increment(ref soScript));
         }
 
         // Không có máy chạy script: mọi kết quả là null của JSON.
