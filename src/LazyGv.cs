@@ -146,7 +146,7 @@ namespace TaldeVan
                 List<long[]> take;
                 for (; ; )
                 {
-                    ManualResetEvent mr;
+                    ManualResetEventSlim mr;
                     lock (lk)
                     {
                         byte[] d;
@@ -173,7 +173,7 @@ namespace TaldeVan
                     TimeSpan w = rrb - DateTime.UtcNow;
                     // The whole wait is bounded by the 90-second deadline set above; each wait
                     // lasts at least one second even when little time is left.
-                    if (!mr.WaitOne(TimeSpan.FromSeconds(Math.Max(1, w.TotalSeconds))) || DateTime.UtcNow > rrb)
+                    if (!mr.Wait(TimeSpan.FromSeconds(Math.Max(1, w.TotalSeconds))) || DateTime.UtcNow > rrb)
                         throw new NetErr("chờ lấy dữ liệu quá lâu", null);
                     // If the background download finished meanwhile, read from the local volume;
                     // otherwise loop, since the finished job may have cached this piece.
@@ -368,6 +368,6 @@ namespace TaldeVan
         }
         public void Close() { Stop.Set(); }
 
-        sealed class Job { public int Vol; public long A, B; public ManualResetEvent Ev = new ManualResetEvent(false); }
+        sealed class Job { public int Vol; public long A, B; public ManualResetEventSlim Ev = new ManualResetEventSlim(false); }
     }
 }

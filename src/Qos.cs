@@ -143,7 +143,7 @@ namespace TaldeVan
                     // raised.
                     if (nen || dat.Count == 0) return;
                     foreach (var kv in dat)
-                        Dat(kv.Key, false, kv.Value == "trang");
+                        Dat(kv.Key, false, true);
                     // Emptying the map lets the next visible tick raise the processes again,
                     // including any started meanwhile.
                     dat.Clear();

@@ -20,7 +20,7 @@ namespace TaldeVan
             // Arguments with no space, tab or quote pass through unchanged. An empty argument
             // becomes "".
             if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
-            return "\"" + a.Replace("\\\"", "\\\\\"").Replace("\"", "\\\"") + "\"";
+            return "\"" + System.Text.RegularExpressions.Regex.Replace(a, "(\\\\*)(\"|\\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace TaldeVan
                 // Rejects a latest.json whose luc is older than one already seen, so a stale
                 // mirror or cache cannot trigger an update. A luc of 0 or less skips this check.
                 if (luc < System.Threading.Interlocked.Read(ref lucMax)) return false;
-                System.Threading.Interlocked.Exchange(ref lucMax, luc);
+                for (long m; (m = System.Threading.Interlocked.Read(ref lucMax)) < luc && System.Threading.Interlocked.CompareExchange(ref lucMax, luc, m) != m; ) { }
             }
             if (lch == null || !Env.VerLt(cur, lch.Str("ban", null))) return false;
             string ban = lch.Str("ban", null);

@@ -163,9 +163,10 @@ namespace TaldeVan {
                 var now0 = DateTime.UtcNow;
                 winGot += n2; got += n2;
                 // Less than 256 KiB in one minute aborts this attempt. The partial file stays, and
-                // the next try moves to another source.
+                // the next try moves to another source. Under a rate cap that allows less, half of
+                // what the cap allows in a minute is enough.
                 if ((now0 - win).TotalSeconds >= CHAM_GIAY) {          // hết một phút: xét tốc độ
-                  if (winGot < CHAM_BYTE) throw new NetErr("Tải quá chậm, đang nối lại");   // nguồn nghẽn: đi nối lại nguồn khác
+                  if (winGot < (rate > 0 ? Math.Min(CHAM_BYTE, rate * CHAM_GIAY / 2) : CHAM_BYTE)) throw new NetErr("Tải quá chậm, đang nối lại");   // nguồn nghẽn: đi nối lại nguồn khác
                   win = now0; winGot = 0;                              // phút sau tính lại từ đầu
                 }
                 if (rate > 0) {                                      // giới hạn tốc độ tải

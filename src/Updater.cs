@@ -589,6 +589,9 @@ namespace TaldeVan
                 }
                 Env.JSave(Path.Combine(Env.Data, "chay.json"), chay);
             }
+            // The reader is closed before Prepare, as in UpdateCdn: a retry after a failure finds it
+            // open on the volumes Prepare replaces or deletes.
+            CloseReader();
             // The hash covers the whole index file as read, header included. It is compared later
             // against the index hash in latest.json.
             int kb = Prepare(x, chay, Env.Data, Blake2b.Hex(Blake2b.Hash(File.ReadAllBytes(use))));
@@ -903,8 +906,11 @@ namespace TaldeVan
         {
             // Runs only when no update is active, the game is closed, this is the first window and
             // the game is installed.
-            if (AppS.Updating || AppS.Vao || AppS.Slot != 1 || !Env.DaCai) return;
-            AppS.Updating = true;
+            lock (updLk)
+            {
+                if (AppS.Updating || AppS.Vao || AppS.Slot != 1 || !Env.DaCai) return;
+                AppS.Updating = true;
+            }
             bool hop = false;
             try
             {

@@ -146,9 +146,10 @@ namespace TaldeVan
             for (int p = basePort + 10; p < basePort + 30; p++) tried.Add(p);
             foreach (int p in tried)
             {
+                System.Net.Sockets.TcpListener l = null;
                 try
                 {
-                    var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p);
+                    l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p);
                     // Stops another process from binding the same loopback port alongside this
                     // one. It must be set before Start binds the socket.
                     l.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket,
@@ -159,7 +160,7 @@ namespace TaldeVan
                     new Thread(h.Loop) { IsBackground = true, Name = "may-chu-noi-bo" }.Start();
                     return h;
                 }
-                catch (System.Net.Sockets.SocketException) {}
+                catch (System.Net.Sockets.SocketException) { if (l != null) l.Server.Close(); }
             }
             throw new InvalidOperationException("không mở được cổng nội bộ");
         }

@@ -230,6 +230,40 @@ namespace TaldeVan.Tests
             Assert.Equal("Máy chủ tải từ chối kết nối. Tự thử lại sau 5 giây.", Goi_Cai_ChoThuLai().Str("loi"));
         }
 
+        [Fact]
+        public void GioiHanTocDoDuoiNguongChamVanTaiXong()
+        {
+            // Nguồn gửi từng khúc 1000 byte (chunked); giới hạn 1000 byte/giây thì phút đầu chưa tới 256 KiB.
+            Chung.Moi();
+            int cong = Chung.CongTrong();
+            var may = new System.Net.HttpListener();
+            may.Prefixes.Add("http://127.0.0.1:" + cong + "/");
+            may.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    for (; ; )
+                    {
+                        var c = may.GetContext();
+                        c.Response.SendChunked = true;
+                        for (int i = 0; i < 64; i++) c.Response.OutputStream.Write(new byte[1000], 0, 1000);
+                        c.Response.Close();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            var dung = new System.Threading.ManualResetEvent(false);
+            using (new System.Threading.Timer(_ => dung.Set(), null, 80000, -1))
+            try
+            {
+                var dst = Path.Combine(Chung.ThuMuc(), "tap.part");
+                new Src("http://127.0.0.1:" + cong).Fetch("tap", dst, 64000, n => { }, 1000, dung);
+                Assert.Equal(64000, new FileInfo(dst).Length);
+            }
+            finally { may.Stop(); }
+        }
+
         // Đổi một byte của tập trong nguồn, giữ nguyên cỡ.
         static void HongTap(string nguon, string mau, int at)
         {
