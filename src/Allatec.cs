@@ -398,8 +398,8 @@ namespace TaldeVan
                 rq.Method = "POST";
                 rq.ContentType = "application/json";
                 rq.Accept = "application/json";
-                rq.UserAgent = "ALLATECLauncher/0.4.20 (Windows NT 10.0)";
-                rq.Headers["X-ALLATEC-Client"] = "FennetiaGame/0.4.20";
+                rq.UserAgent = "ALLATECLauncher/" + Program.VERSION + " (Windows NT 10.0)";
+                rq.Headers["X-ALLATEC-Client"] = "FennetiaGame/" + Program.VERSION;
                 rq.Timeout = hanMs;
                 rq.ReadWriteTimeout = hanMs;
                 rq.KeepAlive = false;

@@ -856,7 +856,7 @@ namespace TaldeVan
         private void SelfTest(double secs)
         {
             JObj ket = new JObj();
-            ket["pb"] = "0.4.20"; ket["luc"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"); ket["cong"] = AppS.Port; ket["ok"] = false;
+            ket["pb"] = Program.VERSION; ket["luc"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"); ket["cong"] = AppS.Port; ket["ok"] = false;
             try
             {
                 DateTime dau = DateTime.UtcNow;

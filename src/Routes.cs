@@ -164,7 +164,7 @@ namespace TaldeVan {
             }
             if (p == "/__nh/games") {
                 r.SendJson(new JObj {["launcher"] = new JObj {
-                    ["pb"] = "0.4.20", ["dev"] = Env.Dev, ["khung"] = AppS.Khung,
+                    ["pb"] = Program.VERSION, ["dev"] = Env.Dev, ["khung"] = AppS.Khung,
                     ["du_phong"] = Env.DataDuPhong,
                     ["tu_kiem"] = Env.Flag("--tu-kiem")},
                     ["games"] = Games.DanhSach()},

@@ -23,7 +23,7 @@ namespace TaldeVan {
         if (b.Length > 0) Bases.Add(b);
       }
     }
-    public static string UA { get => "TaldeVan/0.4.20"; }
+    public static string UA { get => "TaldeVan/" + Program.VERSION; }
     public const int CHAM_GIAY = 60;                 // độ dài một phút đo tốc độ
     public const int CHAM_BYTE = 256 * 1024;         // số byte tối thiểu phải tải được trong phút đó
 

@@ -635,8 +635,8 @@ namespace TaldeVan
             SelfUpdate.Try(src, latest, false);
             Allatec.NhanLatest(latest);
             // Stops when the list uses a format newer than 2, or asks for a client newer than
-            // "0.4.20".
-            if (latest.Long("dinh_dang", 1) > 2 || Env.VerLt("0.4.20", latest.Str("client_toi_thieu", null)))
+            // this one.
+            if (latest.Long("dinh_dang", 1) > 2 || Env.VerLt(Program.VERSION, latest.Str("client_toi_thieu", null)))
                 throw new UserErr("Có bản launcher mới, bản này đã cũ. Tải bản mới" +
                     (latest.Str("tai_client", null) is string u && u.Length > 0 ? " tại " + u : "") + " rồi mở lại.");
             long luc = latest.Long("luc", 0);
@@ -757,7 +757,7 @@ namespace TaldeVan
         {
             why = "";
             string khoa = (Env.Cfg.Str("khoa_ky", null) ?? "").Trim();
-            if (khoa.Length == 0) khoa = "adb3cdb91f8c59a66f881dce47d79dc0335345bec171d9705d229f985c2fc357";
+            if (khoa.Length == 0) khoa = Program.KHOA_KY;
             string sig = latest.Str("ky", null);
             if (string.IsNullOrEmpty(sig)) { why = "thiếu chữ ký"; return false; }
             JObj body = new JObj();
