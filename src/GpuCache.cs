@@ -22,7 +22,7 @@ namespace TaldeVan
                 var gc = Path.Combine(prof, "EBWebView", "Default", "GPUCache");
                 // A stamp file that is unreadable or not an object counts as no stamp.
                 var o = Doc(sf);
-                if (o.Long("v", 0L) < 1L)
+                if (o.Long("v", 0L) < V)
                 {
                     long b; int n; Co(gc, out b, out n);
                     // Nothing is deleted when the folder is absent or holds no top-level files.

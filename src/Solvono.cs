@@ -112,7 +112,7 @@ namespace TaldeVan
         public static void ReadHeader(byte[] b, out byte kind, out ushort flags,
                                       out uint build, out ulong n)
         {
-            // Header layout: bytes 0-3 are "SOLVONO", byte 4 is the version, byte 5 is the kind,
+            // Header layout: bytes 0-3 are "CMAT", byte 4 is the version, byte 5 is the kind,
             // bytes 6-7 are flags, bytes 8-11 are build, and bytes 12-19 are the payload length.
             // Any version up to VER is accepted.
             if (b.Length < HDR || b[0] != (byte)'C' || b[1] != (byte)'M' ||
@@ -259,7 +259,7 @@ namespace TaldeVan
             this.acc = new MemoryMappedViewAccessor[Vols.Length];
         }
 
-        public static long HkKey(int cls, uint first) { return ((long)cls << HDR) | first; }
+        public static long HkKey(int cls, uint first) { return ((long)cls << 32) | first; }
 
         public string ContentTypeOf(int i)
         {
@@ -435,7 +435,7 @@ namespace TaldeVan
             // Cache key packs the class into the high 32 bits and the block index into the low 32.
             // For example, class 2 and block 5 give 0x2_0000_0005, so keys from different classes
             // never collide.
-            long key = ((long)c << HDR) | (uint)bi;
+            long key = ((long)c << 32) | (uint)bi;
             ManualResetEventSlim done;
             for (;;)
             {

@@ -33,7 +33,7 @@ namespace TaldeVan
             SolvonoPack.ReadHeader(f, out k, out d, out build, out lenz);
             // The compressed body starts right after the 32-byte header. lenz is taken from that
             // header.
-            byte[] b = Lzma2.DecodeXz(f, 32, (int)lenz);
+            byte[] b = Lzma2.DecodeXz(f, SolvonoPack.HDR, (int)lenz);
             var ds = new List<KeyValuePair<string, byte[]>>();
             int p = 0;
             while (p < b.Length)
@@ -137,7 +137,7 @@ namespace TaldeVan
             {
                 // The 32-byte file header is read and counted for progress but left out of the
                 // hash. Only the data after it is hashed.
-                byte[] head = new byte[32];
+                byte[] head = new byte[SolvonoPack.HDR];
                 int n = f.Read(head, 0, head.Length);
                 if (tick != null) tick(n);
                 int r;
@@ -248,11 +248,11 @@ namespace TaldeVan
 
         internal static byte[] Header(byte kind, uint build, ulong n)
         {
-            byte[] h = new byte[32];
+            byte[] h = new byte[SolvonoPack.HDR];
             h[0] = (byte)'C'; h[1] = (byte)'M'; h[2] = (byte)'A'; h[3] = (byte)'T';
             // Bytes 6–7 and 20–31 stay zero. The build goes at offset 8 and the body length at
             // offset 12.
-            h[4] = 2; h[5] = kind;
+            h[4] = SolvonoPack.VER; h[5] = kind;
             Buffer.BlockCopy(BitConverter.GetBytes(build), 0, h, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(n), 0, h, 12, 8);
             return h;
@@ -272,7 +272,7 @@ namespace TaldeVan
             string tmp = p + ".tmp";
             using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write))
             {
-                byte[] h = Header((byte)'I', build, (ulong)b.Length);
+                byte[] h = Header(SolvonoPack.K_INDEX, build, (ulong)b.Length);
                 f.Write(h, 0, h.Length);
                 f.Write(b, 0, b.Length);
             }
@@ -303,7 +303,7 @@ namespace TaldeVan
                 // any returned buffer fits any later block. maxSt counts only compressed blocks,
                 // because codec 0 reads straight into the output buffer.
                 int maxRaw = (int)chuaGiai.Max(t => t.Value.Raw);
-                int maxSt = (int)chuaGiai.Where(t => t.Value.Codec != 0).Select(t => t.Value.Stored).DefaultIfEmpty(0u).Max();
+                int maxSt = (int)chuaGiai.Where(t => t.Value.Codec != SolvonoPack.CODEC_RAW).Select(t => t.Value.Stored).DefaultIfEmpty(0u).Max();
                 var poolI = new Stack<byte[]>();
                 var poolO = new Stack<byte[]>();
                 object poolLk = new object();
@@ -335,7 +335,7 @@ namespace TaldeVan
                     byte[] o = rent(poolO, maxRaw);
                     try
                     {
-                        if (b.Codec == 0)
+                        if (b.Codec == SolvonoPack.CODEC_RAW)
                         {
                             // An uncompressed block is read directly into the output buffer, which
                             // is only correct when its stored and raw sizes agree.
@@ -372,9 +372,9 @@ namespace TaldeVan
                     rname = "r" + seq.ToString("0000") + ".solvono";
                     rf = new FileStream(Path.Combine(Env.Data, rname), FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 20);
                     // r files are written with a body length of 0 in the header.
-                    byte[] h = Header((byte)'R', x.Build, 0);
+                    byte[] h = Header(SolvonoPack.K_RAW, x.Build, 0);
                     rf.Write(h, 0, h.Length);
-                    rsize = 32;
+                    rsize = SolvonoPack.HDR;
                     rh = new Blake2b(16);
                 };
                 morFile();
@@ -409,10 +409,10 @@ namespace TaldeVan
                                 byte[] o = ra[j];
                                 int n = (int)P[j].Value.Raw;
                                 // Rolls over to a new r file once this block would push it past
-                                // 256 MiB. The `rsize > 32` test means a file holding only its
-                                // header always takes the next block, so a block larger than 256
-                                // MiB gets a file of its own instead of an endless rollover.
-                                if (rsize + n > (256L << 20) && rsize > 32) morFile();
+                                // 256 MiB. The `rsize > SolvonoPack.HDR` test means a file holding
+                                // only its header always takes the next block, so a block larger
+                                // than 256 MiB gets a file of its own instead of an endless rollover.
+                                if (rsize + n > (256L << 20) && rsize > SolvonoPack.HDR) morFile();
                                 rf.Write(o, 0, n);
                                 rh.Update(o, 0, n);
                                 // Records where the raw bytes of this block now sit, as [r file
@@ -501,7 +501,7 @@ namespace TaldeVan
                         }
                         var kb = khoi.Arr(BlockKey(c, b, tap));
                         long off = Json.ToLong(kb[1], 0), sz = Json.ToLong(kb[2], 0);
-                        WriteBlk(ms, (ushort)roi[Convert.ToString(kb[0])], 0, b.Cls, b.First, b.N, (ulong)off, (uint)sz, (uint)sz);
+                        WriteBlk(ms, (ushort)roi[Convert.ToString(kb[0])], SolvonoPack.CODEC_RAW, b.Cls, b.First, b.N, (ulong)off, (uint)sz, (uint)sz);
                     }
                     S2.Add(new KeyValuePair<string, byte[]>(s.Key, ms.ToArray()));
                 }
