@@ -141,7 +141,7 @@ namespace TaldeVan
                     lock (lk) { stLe++; stLeByte += d.Length; }
                     return d;
                 }
-                DateTime rrb = DateTime.UtcNow.AddSeconds(90);
+                DateTime han = DateTime.UtcNow.AddSeconds(90);
                 Job job;
                 List<long[]> take;
                 for (; ; )
@@ -170,10 +170,10 @@ namespace TaldeVan
                         }
                         mr = job.Ev;
                     }
-                    TimeSpan w = rrb - DateTime.UtcNow;
+                    TimeSpan w = han - DateTime.UtcNow;
                     // The whole wait is bounded by the 90-second deadline set above; each wait
                     // lasts at least one second even when little time is left.
-                    if (!mr.Wait(TimeSpan.FromSeconds(Math.Max(1, w.TotalSeconds))) || DateTime.UtcNow > rrb)
+                    if (!mr.Wait(TimeSpan.FromSeconds(Math.Max(1, w.TotalSeconds))) || DateTime.UtcNow > han)
                         throw new NetErr("chờ lấy dữ liệu quá lâu", null);
                     // If the background download finished meanwhile, read from the local volume;
                     // otherwise loop, since the finished job may have cached this piece.

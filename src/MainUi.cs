@@ -595,10 +595,10 @@ namespace TaldeVan
             bool[] vua = cac.Select(m => khoi == null || Math.Round(m[0] * khoi[4]) + khoi[2] <= khoi[0] && Math.Round(m[1] * khoi[4]) + khoi[3] <= khoi[1]).ToArray(); // vừa vùng làm việc ở tỉ lệ hiện tại
             if (!vua.Any(x => x)) vua[0] = true; // màn quá nhỏ: vẫn coi mức nhỏ nhất là vừa
             JObj cs0 = Env.Cfg.Obj("cua_so");
-            object thn = cs0 != null ? cs0["muc"] : null;
+            object luu = cs0 != null ? cs0["muc"] : null;
             // The value is a JNum when it was read from the file, and a plain int after WinApply
             // has written it into the in-memory config.
-            int nho = thn is JNum && ((JNum)thn).IsInt ? (int)((JNum)thn).AsLong() : (thn is int ? (int)thn : -1);
+            int nho = luu is JNum && ((JNum)luu).IsInt ? (int)((JNum)luu).AsLong() : (luu is int ? (int)luu : -1);
             // A remembered fullscreen (nho == number of levels) is kept. Anything out of range or
             // not fitting drops to the last fitting level. For example, vua = [T, T, F, F] with
             // nho = 3 gives 1.
@@ -606,10 +606,10 @@ namespace TaldeVan
             string ep = Env.Arg("--muc"); int em = -1;
             // The override accepts 0 up to the number of levels inclusive, so it can force
             // fullscreen.
-            bool ep2 = !String.IsNullOrEmpty(ep) && Int32.TryParse(ep, out em) && em >= 0 && em <= cac.Length;
-            if (ep2) nho = em; // kiểm thử: ÉP mức game dù màn hiện tại không vừa
+            bool coEp = !String.IsNullOrEmpty(ep) && Int32.TryParse(ep, out em) && em >= 0 && em <= cac.Length;
+            if (coEp) nho = em; // kiểm thử: ÉP mức game dù màn hiện tại không vừa
             JObj o = new JObj();
-            o["muc"] = nho; o["muc_ep"] = ep2;
+            o["muc"] = nho; o["muc_ep"] = coEp;
             var macs = new List<object>();
             for (int m = 0; m < cac.Length; m++) { JObj it = new JObj(); it["w"] = cac[m][0]; it["h"] = cac[m][1]; it["vua"] = vua[m]; macs.Add(it); }
             o["cac_muc"] = macs;
@@ -766,8 +766,8 @@ namespace TaldeVan
                 // The current level is passed as the wanted base, and ToanMan caps it to what
                 // fits.
                 WinApply(Env.MUC.Length.ToString(), dangLa.ToString());
-                int nnat = toanNen; // mức chuẩn vừa đặt khi lên toàn màn hình
-                Toan tz = OnUi(() => ToanMan(Screen.FromControl(form), WinScale(), nnat));
+                int nenDat = toanNen; // mức chuẩn vừa đặt khi lên toàn màn hình
+                Toan tz = OnUi(() => ToanMan(Screen.FromControl(form), WinScale(), nenDat));
                 try { EvalJs("window.nhPrMax&&nhPrMax(" + tz.Pr.ToString("0.###", CultureInfo.InvariantCulture) + ")", 5000); }
                 catch (Exception e) { Env.Log("Alt + Enter: trang chưa nhận trần tỉ lệ vẽ (" + e.GetType().Name + ")"); }
             }

@@ -72,7 +72,7 @@ namespace TaldeVan
             }
         }
 
-        private static string Json_(JObj o, string k)
+        private static string Hien(JObj o, string k)
         {
             var v = o[k];
             // Missing keys print "?". Numbers print their raw text.
@@ -113,8 +113,8 @@ namespace TaldeVan
                 // Values from q are capped at 60 characters, and an empty value becomes "?".
                 return s.Length <= 60 ? s : s.Substring(0, 60);
             };
-            Env.Log("máy: " + (o.Str("cpu", null) ?? "CPU ?") + " · " + Json_(o, "nhan") + " nhân " + Json_(o, "luong")
-                    + " luồng · RAM " + Json_(o, "ram_gb") + " GB"
+            Env.Log("máy: " + (o.Str("cpu", null) ?? "CPU ?") + " · " + Hien(o, "nhan") + " nhân " + Hien(o, "luong")
+                    + " luồng · RAM " + Hien(o, "ram_gb") + " GB"
                     + (o.Truthy("laptop") ? (o.Truthy("chay_pin") ? " · laptop đang chạy pin" : " · laptop cắm sạc") : "")
                     + " · đo nhanh CPU " + lay("cpu") + " · card " + lay("card") + " · đề xuất " + lay("de_xuat")
                     + " · vào " + lay("co"));

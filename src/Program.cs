@@ -104,10 +104,10 @@ namespace TaldeVan
         private static void RunUi(string prof, string loaderDir, string url, string title,
                                   bool test, double secs)
         {
-            var nativeOk = new MainUi(prof, loaderDir, url, title, test, secs);
-            AppS.Ui = nativeOk;
+            var ui = new MainUi(prof, loaderDir, url, title, test, secs);
+            AppS.Ui = ui;
             Qos.Start();
-            nativeOk.Run();
+            ui.Run();
         }
 
         private static int Chay(string[] args)
@@ -138,10 +138,10 @@ namespace TaldeVan
             AppS.Slot = Updater.TakeSlot();
             // Per-slot port: slot 1 keeps the configured port (8151 by default), the others
             // take the following ones.
-            const int ENV_PORT = 8151;
+            const int CONG_MAC_DINH = 8151;
             // Example: with the default config, slot 3 gets 8151 + 2 = 8153.
             var http = HttpServer.Start(
-                (int)Env.Cfg.Long("cong", ENV_PORT) + (AppS.Slot - 1),
+                (int)Env.Cfg.Long("cong", CONG_MAC_DINH) + (AppS.Slot - 1),
                 Routes.Handle);
             // Later code uses the port the server reports, not the requested value.
             AppS.Port = http.Port;

@@ -436,7 +436,7 @@ namespace TaldeVan {
             string op = body != null && q.Target.StartsWith("/api", StringComparison.Ordinal) ? OpTen(body) : "";
             var t0 = DateTime.UtcNow;
             HttpWebResponse resp = null; byte[] sau = null; long biet = -1;
-            int code = 0; bool serve404 = false;
+            int code = 0; bool giauLoi = false;
             try {
 
                     var req = (HttpWebRequest)WebRequest.Create(Env.Srv + q.Target);
@@ -466,9 +466,9 @@ namespace TaldeVan {
                 code = (int)resp.StatusCode; biet = resp.ContentLength;
                 // In non-dev builds, API error replies are fully buffered so AnLoi can rewrite
                 // them before any header goes out.
-                serve404 = code >= 400 && q.Target.StartsWith("/api", StringComparison.Ordinal) && !Env.Dev;
+                giauLoi = code >= 400 && q.Target.StartsWith("/api", StringComparison.Ordinal) && !Env.Dev;
                 if (method == "HEAD" || code == 304) sau = new byte[0];
-                else if (serve404 || biet < 0) {
+                else if (giauLoi || biet < 0) {
                     using (Stream src = resp.GetResponseStream()) {
                         var mem = biet > 0 && biet < int.MaxValue ? new MemoryStream((int)biet) : new MemoryStream();
                         src.CopyTo(mem); sau = mem.ToArray();
@@ -483,7 +483,7 @@ namespace TaldeVan {
             }
             using (resp) {
                 string tt = ""; string ctSau = null;
-                if (serve404 && sau.Length > 0) sau = AnLoi(sau, out tt, out ctSau);
+                if (giauLoi && sau.Length > 0) sau = AnLoi(sau, out tt, out ctSau);
                 var hd = new List<KeyValuePair<string, string>>();
                 foreach (string h in new[] { "Content-Type", "Last-Modified", "ETag", "Cache-Control" }) {
                     if (h == "Content-Type" && ctSau != null) { hd.Add(new KeyValuePair<string, string>(h, ctSau)); continue; }
@@ -491,18 +491,18 @@ namespace TaldeVan {
                 // 304 không mang thân → bỏ Content-Length; HEAD giữ nguyên độ dài gốc
                 if (code != 304) hd.Add(new KeyValuePair<string, string>("Content-Length", method == "HEAD" ? (resp.Headers["Content-Length"] ?? "0") : sau != null ? sau.Length.ToString() : biet.ToString()));
                 r.Start(code, hd);
-                long conch = 0;
-                if (sau != null) { if (sau.Length > 0) r.Body.Write(sau, 0, sau.Length); conch = sau.Length; }
+                long daGui = 0;
+                if (sau != null) { if (sau.Length > 0) r.Body.Write(sau, 0, sau.Length); daGui = sau.Length; }
                 else {
                     using (Stream src = resp.GetResponseStream()) {
                         var buf = Buf(); int n;
-                        while (conch < biet && (n = src.Read(buf, 0, (int)Math.Min(buf.Length, biet - conch))) > 0) { r.Body.Write(buf, 0, n); conch += n; }
+                        while (daGui < biet && (n = src.Read(buf, 0, (int)Math.Min(buf.Length, biet - daGui))) > 0) { r.Body.Write(buf, 0, n); daGui += n; }
                     }
                     // A short upstream body throws an IOException here, which Handle answers only
                     // by closing the connection. The client was already promised biet bytes, so it
                     // sees a truncated transfer rather than a shorter response that looks
                     // complete.
-                    if (conch != biet) throw new IOException($"máy chủ game đóng kết nối khi mới gửi {conch}/{biet} byte");
+                    if (daGui != biet) throw new IOException($"máy chủ game đóng kết nối khi mới gửi {daGui}/{biet} byte");
                 }
                 AppS.Bump("chuyen", 1); if (code == 304) AppS.Bump("chuyen_304", 1);
                 if (code == 404) { AppS.Bump("404", 1);
@@ -511,7 +511,7 @@ namespace TaldeVan {
                     if (dem404) lock (MISS) { if (MISS.Count > 4000) MISS.Clear(); MISS[q.Target] = DateTime.UtcNow.AddSeconds(TTL_404); }
                 }
                 if (Env.LogDu) {
-                    if (method == "GET" || code >= 400) Env.Log("máy chủ game: " + method + " " + Cut(q.Target, 160) + " → " + code + " · " + conch + " byte · " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s" + (op.Length > 0 ? " · op " + op : "") + (tt.Length > 0 ? " · lỗi gốc (đã giấu với trang): " + Cut(tt, 300) : ""));
+                    if (method == "GET" || code >= 400) Env.Log("máy chủ game: " + method + " " + Cut(q.Target, 160) + " → " + code + " · " + daGui + " byte · " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s" + (op.Length > 0 ? " · op " + op : "") + (tt.Length > 0 ? " · lỗi gốc (đã giấu với trang): " + Cut(tt, 300) : ""));
                 } else if (code >= 400) Env.GomLoi(code.ToString());
             }
         }

@@ -130,10 +130,10 @@ namespace TaldeVan
             // runs wait up to 3 minutes.
             using (var mx = new System.Threading.Mutex(false, MutexTen))
             {
-                bool co2 = false;
-                try { co2 = mx.WaitOne(nen ? 0 : 180000); }
-                catch (System.Threading.AbandonedMutexException) { co2 = true; }
-                if (!co2) { BaoMotLan("mx" + ban, "🔄 có launcher " + ban + ": cửa sổ launcher khác đang tải bản này, chờ lượt soát sau"); return false; }
+                bool coKhoa = false;
+                try { coKhoa = mx.WaitOne(nen ? 0 : 180000); }
+                catch (System.Threading.AbandonedMutexException) { coKhoa = true; }
+                if (!coKhoa) { BaoMotLan("mx" + ban, "🔄 có launcher " + ban + ": cửa sổ launcher khác đang tải bản này, chờ lượt soát sau"); return false; }
                 try
                 {
                     var dia = BanTrenDia();
@@ -297,10 +297,10 @@ namespace TaldeVan
                 System.Threading.Thread.Sleep(3000);
                 if (AppS.Dong || AppS.MoLai || DaThay) return;
                 var now = DateTime.UtcNow;
-                var az = LanCuoi;
+                var lan = LanCuoi;
                 // While no errors are pending, the next check follows 30 minutes after the latest
                 // successful read, including a read made elsewhere.
-                if (az != DateTime.MinValue && az.AddMinutes(30) > toi && ng == 0) toi = az.AddMinutes(30);
+                if (lan != DateTime.MinValue && lan.AddMinutes(30) > toi && ng == 0) toi = lan.AddMinutes(30);
                 if (now < toi) continue;
                 // In slot 1, checks are put off while an update is running.
                 if (AppS.Slot == 1 && AppS.Updating) { toi = now.AddSeconds(60); continue; }
