@@ -176,8 +176,7 @@ namespace TaldeVan
             // first mismatch. After that, plain literal coding resumes.
             if (state >= 7)
             {
-                byte[] src = o;
-                uint mb = src[op - (int)rep0 - 1];
+                uint mb = o[op - (int)rep0 - 1];
                 do
                 {
                     uint mBit = (mb >> 7) & 1; mb <<= 1;

@@ -29,8 +29,8 @@ namespace TaldeVan {
         }
         // The percentage is capped at 100. Remaining time is 0 while the speed is at most 1 byte
         // per second.
-        St.Set(new object[] { "chu", label, "pt", Math.Min(100.0, 100.0 * done / total), "da", done, "tong", total,
-          "toc", (long)speed, "con", speed > 1 ? (long)((total - done) / speed) : 0L });
+        St.Set("chu", label, "pt", Math.Min(100.0, 100.0 * done / total), "da", done, "tong", total,
+          "toc", (long)speed, "con", speed > 1 ? (long)((total - done) / speed) : 0L);
       }
     }
   }

@@ -80,7 +80,7 @@ namespace TaldeVan {
             try {
                 // Every route, /__nh/ included, sits behind this check. The connection is closed
                 // after the 403.
-                if (!(Allatec.CungNguon(q))) { BaoChan(q); r.Close = true; r.Send(403, null, "text/plain; charset=utf-8", "Cache-Control", "no-store"); return; }
+                if (!Allatec.CungNguon(q)) { BaoChan(q); r.Close = true; r.Send(403, null, "text/plain; charset=utf-8", "Cache-Control", "no-store"); return; }
                 // Decoding comes before normalizing, so percent-encoded "." and ".." segments are
                 // collapsed too. Every check below sees the final path.
                 string p = NormPath(Uri.UnescapeDataString(q.Path));

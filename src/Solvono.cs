@@ -363,8 +363,8 @@ namespace TaldeVan
                 int tag = (int)(o >> SHIFT);
                 uint a = o & MASK;
                 // Each BLOC record is 14 bytes: ushort volume, ulong offset, uint length.
-                if (tag == T_BLOB) s.Add((int)BitConverter.ToUInt16(bloc, (int)a * 14));
-                else s.Add((int)Blocks[tag][BlockOf(tag, a)].Vol);
+                if (tag == T_BLOB) s.Add(BitConverter.ToUInt16(bloc, (int)a * 14));
+                else s.Add(Blocks[tag][BlockOf(tag, a)].Vol);
             }
             return s;
         }

@@ -325,8 +325,8 @@ namespace TaldeVan
                                 FileMode.Open, FileAccess.Read, FileShare.Read);
                         g.Seek((long)b.Off, SeekOrigin.Begin);
                         int at = 0, r;
-                        while (at < (long)b.Stored && (r = g.Read(d, at, (int)b.Stored - at)) > 0) at += r;
-                        if (at != (long)b.Stored) throw new UserErr("Dữ liệu giải ra không đúng cỡ. Chép lại bộ dữ liệu.");
+                        while (at < b.Stored && (r = g.Read(d, at, (int)b.Stored - at)) > 0) at += r;
+                        if (at != b.Stored) throw new UserErr("Dữ liệu giải ra không đúng cỡ. Chép lại bộ dữ liệu.");
                     }
                 };
                 Func<KeyValuePair<int, Blk>, byte[]> dec = cb =>
@@ -348,7 +348,7 @@ namespace TaldeVan
                         try
                         {
                             stored(b, st);
-                            if (Lzma2.DecodeInto(st, 0, (int)b.Stored, o, (int)b.Raw) != (long)b.Raw)
+                            if (Lzma2.DecodeInto(st, 0, (int)b.Stored, o, (int)b.Raw) != b.Raw)
                                 throw new UserErr("Dữ liệu giải ra không đúng cỡ. Chép lại bộ dữ liệu.");
                         }
                         finally { give(poolI, st); }
