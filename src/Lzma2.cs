@@ -440,7 +440,7 @@ namespace TaldeVan
         {
             // Each 64 KiB chunk adds 3 control bytes. The 128 bytes cover headers, index and
             // footer.
-            var m = new System.IO.MemoryStream(data.Length + data.Length / 65536 * 3 + 128);
+            var m = new MemoryStream(data.Length + data.Length / 65536 * 3 + 128);
             m.Write(new byte[]{253,0x37,0x7A,0x58,0x5A,0},0,6);
             // Stream flags 0, 1 select CRC-32 as the block check.
             byte[] hdr={0, 1 }; m.Write(hdr,0,2); U32(m,Crc32.Of(hdr,0,2));
@@ -474,7 +474,7 @@ namespace TaldeVan
             m.WriteByte(0x59); m.WriteByte(0x5A);
             return m.ToArray();
         }
-        static void U32(System.IO.Stream s,uint v){ s.WriteByte((byte)v); s.WriteByte((byte)(v>>8)); s.WriteByte((byte)(v>>16)); s.WriteByte((byte)(v>>24)); }
+        static void U32(Stream s,uint v){ s.WriteByte((byte)v); s.WriteByte((byte)(v>>8)); s.WriteByte((byte)(v>>16)); s.WriteByte((byte)(v>>24)); }
         static int Vli(byte[] b,int p,ulong v){ while(v>=0x80){ b[p++]=(byte)(v|0x80); v>>=7;} b[p++]=(byte)v; return p; }
     }
 }

@@ -86,13 +86,13 @@ namespace TaldeVan
             foreach (var k in Doc().Keys) o[k] = Doc()[k];
             try
             {
-                var p = System.Windows.Forms.SystemInformation.PowerStatus;
+                var p = SystemInformation.PowerStatus;
                 // Counts as a laptop only when a battery is present and its state is known. It
                 // counts as on battery only when, in addition, mains power is offline.
-                var laptop = ((p.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) == 0)
-                           && p.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown;
+                var laptop = ((p.BatteryChargeStatus & BatteryChargeStatus.NoSystemBattery) == 0)
+                           && p.BatteryChargeStatus != BatteryChargeStatus.Unknown;
                 o["laptop"] = laptop;
-                o["chay_pin"] = laptop && p.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
+                o["chay_pin"] = laptop && p.PowerLineStatus == PowerLineStatus.Offline;
             }
             catch { }
             o["card"] = MainUi.CardMay;
@@ -241,7 +241,7 @@ namespace TaldeVan
         private static readonly object ramLk = new object();
 
         // Tiến trình con của cửa sổ, làm mới sau 10 s hoặc khi được yêu cầu.
-        private static System.Collections.Generic.List<KeyValuePair<int, string>> kids = new System.Collections.Generic.List<KeyValuePair<int, string>>();
+        private static List<KeyValuePair<int, string>> kids = new List<KeyValuePair<int, string>>();
         private static DateTime kidsT = DateTime.MinValue;
 
         private static List<KeyValuePair<int, string>> Kids(bool fresh)

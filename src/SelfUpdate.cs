@@ -1,4 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace TaldeVan
 {
@@ -7,12 +14,12 @@ namespace TaldeVan
         public static volatile bool DaThay = false;
         static long lucMax = 0;
 
-        static string ExeFile { get { return System.IO.Path.GetFullPath(Env.ExePath); } }
-        static string Moi { get { return System.IO.Path.Combine(Env.Here, System.IO.Path.GetFileNameWithoutExtension(ExeFile) + ".moi.exe"); } }
-        static string Part { get { return System.IO.Path.Combine(Env.Here, System.IO.Path.GetFileNameWithoutExtension(ExeFile) + ".moi.part"); } }
+        static string ExeFile { get { return Path.GetFullPath(Env.ExePath); } }
+        static string Moi { get { return Path.Combine(Env.Here, Path.GetFileNameWithoutExtension(ExeFile) + ".moi.exe"); } }
+        static string Part { get { return Path.Combine(Env.Here, Path.GetFileNameWithoutExtension(ExeFile) + ".moi.part"); } }
         static string Cu { get { return ExeFile + ".cu"; } }
-        static string Pb { get { return System.IO.Path.Combine(Env.Here, System.IO.Path.GetFileNameWithoutExtension(ExeFile) + ".pb"); } }
-        static readonly System.Text.RegularExpressions.Regex Tep = new System.Text.RegularExpressions.Regex(@"^launcher/[A-Za-z0-9._-]{1,80}\.exe$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        static string Pb { get { return Path.Combine(Env.Here, Path.GetFileNameWithoutExtension(ExeFile) + ".pb"); } }
+        static readonly Regex Tep = new Regex(@"^launcher/[A-Za-z0-9._-]{1,80}\.exe$", RegexOptions.Compiled);
         public static DateTime LanCuoi = DateTime.MinValue;
 
         public static string Quote(string a)
@@ -20,7 +27,7 @@ namespace TaldeVan
             // Arguments with no space, tab or quote pass through unchanged. An empty argument
             // becomes "".
             if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
-            return "\"" + System.Text.RegularExpressions.Regex.Replace(a, "(\\\\*)(\"|\\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
+            return "\"" + Regex.Replace(a, "(\\\\*)(\"|\\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         }
 
         /// <summary>
@@ -28,11 +35,11 @@ namespace TaldeVan
         /// with --cho-pid gives ["--x"]. A following item that starts with "--" is treated as the
         /// next flag, not as a value.
         /// </summary>
-        static System.Collections.Generic.List<string> BoCo(string[] av, params string[] names)
+        static List<string> BoCo(string[] av, params string[] names)
         {
-            var o = new System.Collections.Generic.List<string>();
+            var o = new List<string>();
             for (int i = 0; i < av.Length; i++)
-                if (System.Linq.Enumerable.Contains(names, av[i]))
+                if (names.Contains(av[i]))
                 {
                     if (i + 1 < av.Length && !av[i + 1].StartsWith("--", StringComparison.Ordinal)) i++;
                 }
@@ -43,22 +50,22 @@ namespace TaldeVan
         static int LauncherKhac()
         {
             int n = 0;
-            int me = System.Diagnostics.Process.GetCurrentProcess().Id;
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(ExeFile)))
+            int me = Process.GetCurrentProcess().Id;
+            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExeFile)))
                 using (p)
                     try
                     {
                         // MainModule can throw for processes this one may not inspect; those are
                         // skipped, not counted.
-                        if (p.Id != me && string.Equals(System.IO.Path.GetFullPath(p.MainModule.FileName), ExeFile, StringComparison.OrdinalIgnoreCase)) n++;
+                        if (p.Id != me && string.Equals(Path.GetFullPath(p.MainModule.FileName), ExeFile, StringComparison.OrdinalIgnoreCase)) n++;
                     }
                     catch { }
             return n;
         }
 
-        static System.Diagnostics.ProcessStartInfo Psi(string exe, System.Collections.Generic.IEnumerable<string> args, bool hidden)
+        static ProcessStartInfo Psi(string exe, IEnumerable<string> args, bool hidden)
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(exe, string.Join(" ", System.Linq.Enumerable.Select(args, Quote)))
+            var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(Quote)))
             {
                 UseShellExecute = false,
                 WorkingDirectory = Env.Here,
@@ -70,7 +77,7 @@ namespace TaldeVan
             return psi;
         }
 
-        static readonly System.Collections.Generic.HashSet<string> daBao = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        static readonly HashSet<string> daBao = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
         /// Each key is logged at most once per process, so repeated checks don't flood the log.
         /// </summary>
@@ -82,14 +89,14 @@ namespace TaldeVan
 
         static string MutexTen
         {
-            get { return @"Local\TaldeVan-tu-cap-nhat-" + Blake2b.Hex(Blake2b.Hash(System.Text.Encoding.UTF8.GetBytes(ExeFile.ToLowerInvariant()), 8)); }
+            get { return @"Local\TaldeVan-tu-cap-nhat-" + Blake2b.Hex(Blake2b.Hash(Encoding.UTF8.GetBytes(ExeFile.ToLowerInvariant()), 8)); }
         }
 
         static string BanTrenDia()
         {
             try
             {
-                var v = System.Diagnostics.FileVersionInfo.GetVersionInfo(ExeFile).ProductVersion;
+                var v = FileVersionInfo.GetVersionInfo(ExeFile).ProductVersion;
                 return string.IsNullOrEmpty(v) ? null : v.Trim();
             }
             catch { return null; }
@@ -105,8 +112,8 @@ namespace TaldeVan
             {
                 // Rejects a latest.json whose luc is older than one already seen, so a stale
                 // mirror or cache cannot trigger an update. A luc of 0 or less skips this check.
-                if (luc < System.Threading.Interlocked.Read(ref lucMax)) return false;
-                for (long m; (m = System.Threading.Interlocked.Read(ref lucMax)) < luc && System.Threading.Interlocked.CompareExchange(ref lucMax, luc, m) != m; ) { }
+                if (luc < Interlocked.Read(ref lucMax)) return false;
+                for (long m; (m = Interlocked.Read(ref lucMax)) < luc && Interlocked.CompareExchange(ref lucMax, luc, m) != m; ) { }
             }
             if (lch == null || !Env.VerLt(cur, lch.Str("ban", null))) return false;
             string ban = lch.Str("ban", null);
@@ -119,7 +126,7 @@ namespace TaldeVan
             // Accepts only a bare .exe name under launcher/ (no further slashes, up to 80
             // characters), a size from 1 MiB (1048576) to 400 MiB (419430400), and a b2 of exactly
             // 64 lowercase hex characters.
-            if (!Tep.IsMatch(tep) || co < 1048576 || co > 419430400 || !System.Text.RegularExpressions.Regex.IsMatch(b2, "^[0-9a-f]{64}$"))
+            if (!Tep.IsMatch(tep) || co < 1048576 || co > 419430400 || !Regex.IsMatch(b2, "^[0-9a-f]{64}$"))
             {
                 BaoMotLan("sai" + ban, "🔄 mục launcher trong latest.json sai dạng, bỏ qua: " + Json.Dump(lch));
                 return false;
@@ -128,11 +135,11 @@ namespace TaldeVan
             // The mutex name is derived from the lowercased full exe path, so only windows running
             // from the same folder share the lock. Background runs never wait for it; foreground
             // runs wait up to 3 minutes.
-            using (var mx = new System.Threading.Mutex(false, MutexTen))
+            using (var mx = new Mutex(false, MutexTen))
             {
                 bool coKhoa = false;
                 try { coKhoa = mx.WaitOne(nen ? 0 : 180000); }
-                catch (System.Threading.AbandonedMutexException) { coKhoa = true; }
+                catch (AbandonedMutexException) { coKhoa = true; }
                 if (!coKhoa) { BaoMotLan("mx" + ban, "🔄 có launcher " + ban + ": cửa sổ launcher khác đang tải bản này, chờ lượt soát sau"); return false; }
                 try
                 {
@@ -155,7 +162,7 @@ namespace TaldeVan
         static bool TaiVaThay(Src src, string ban, string tep, long co, string b2, bool nen, string cur)
         {
             // Probes the folder for write access before spending time on a download.
-            try { var thu = System.IO.Path.Combine(Env.Here, ".ghi_thu"); System.IO.File.WriteAllBytes(thu, new byte[] { 1 }); System.IO.File.Delete(thu); }
+            try { var thu = Path.Combine(Env.Here, ".ghi_thu"); File.WriteAllBytes(thu, new byte[] { 1 }); File.Delete(thu); }
             catch { BaoMotLan("ghi" + ban, "🔄 có launcher " + ban + " nhưng thư mục " + Env.Here + " không ghi được"); return false; }
             int khac = LauncherKhac();
             Env.Log(string.Format("🔄 cập nhật launcher {0} → {1} ({2:0.0} MB)", cur, ban, co / 1e6) +
@@ -174,40 +181,40 @@ namespace TaldeVan
                 // the bytes received.
                 for (int l = 0; l < 2 && !dung; l++)
                 {
-                    foreach (var f in new[] { Part, Moi }) if (System.IO.File.Exists(f)) System.IO.File.Delete(f);
+                    foreach (var f in new[] { Part, Moi }) if (File.Exists(f)) File.Delete(f);
                     src.Fetch(tep, Part, co, tick, 0, null);
                     // Both the size and the hash must match.
-                    if (new System.IO.FileInfo(Part).Length == co && Blake2b.Hex(Blake2b.HashFile(Part)) == b2) dung = true;
-                    else { Env.Log(string.Format("🔄 exe launcher tải về sai băm (lần {0})", l + 1)); tick(-new System.IO.FileInfo(Part).Length); }
+                    if (new FileInfo(Part).Length == co && Blake2b.Hex(Blake2b.HashFile(Part)) == b2) dung = true;
+                    else { Env.Log(string.Format("🔄 exe launcher tải về sai băm (lần {0})", l + 1)); tick(-new FileInfo(Part).Length); }
                 }
                 if (!dung) throw new NetErr("exe launcher tải về bị hỏng hai lần liền");
                 Env.Thay(Part, Moi);
                 if (!nen) St.Set("buoc", "chuan_bi", "chu", "Đang kiểm tra bản launcher mới…", "pt", 100);
-                if (System.IO.File.Exists(Pb)) System.IO.File.Delete(Pb);
+                if (File.Exists(Pb)) File.Delete(Pb);
                 string ra = "";
                 // Test run: the new exe must exit with code 0 within 2 minutes and write exactly
                 // ban into Pb. Anything else abandons the swap.
-                using (var pr = System.Diagnostics.Process.Start(Psi(Moi, new[] { "--phien-ban", Pb }, true)))
+                using (var pr = Process.Start(Psi(Moi, new[] { "--phien-ban", Pb }, true)))
                 {
                     if (!pr.WaitForExit(120000)) { try { pr.Kill(); } catch { } throw new InvalidOperationException("exe mới chạy thử quá lâu"); }
-                    if (System.IO.File.Exists(Pb)) ra = System.IO.File.ReadAllText(Pb, System.Text.Encoding.UTF8).Trim();
-                    if (System.IO.File.Exists(Pb)) System.IO.File.Delete(Pb);
+                    if (File.Exists(Pb)) ra = File.ReadAllText(Pb, Encoding.UTF8).Trim();
+                    if (File.Exists(Pb)) File.Delete(Pb);
                     if (pr.ExitCode != 0 || ra != ban) throw new InvalidOperationException(string.Format("exe mới chạy thử không đúng (mã {0}, ra bản «{1}», cần {2})", pr.ExitCode, ra, ban));
                 }
                 // If an earlier .cu copy can't be deleted, a Unix-seconds suffix gives a free name
                 // instead. DonExeCu later removes every .cu* file.
-                if (System.IO.File.Exists(cu)) { try { System.IO.File.Delete(cu); } catch { cu = ExeFile + ".cu" + System.DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
+                if (File.Exists(cu)) { try { File.Delete(cu); } catch { cu = ExeFile + ".cu" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
                 // Windows allows a running exe to be renamed, which frees its name for the new
                 // file.
-                System.IO.File.Move(ExeFile, cu);
-                try { System.IO.File.Move(Moi, ExeFile); }
-                catch { System.IO.File.Move(cu, ExeFile); throw; }
+                File.Move(ExeFile, cu);
+                try { File.Move(Moi, ExeFile); }
+                catch { File.Move(cu, ExeFile); throw; }
             }
             catch (Exception e)
             {
                 Env.Log("🔄 không tự cập nhật được launcher " + ban + ": " + Src.Ten(e) + ": " + e.Message +
                     " · chơi tiếp bằng bản " + Env.Ver + " · soát lại sau 5 phút");
-                foreach (var f in new[] { Part, Moi, Pb }) try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); } catch { }
+                foreach (var f in new[] { Part, Moi, Pb }) try { if (File.Exists(f)) File.Delete(f); } catch { }
                 St.Restore(snap);
                 // The background loop checks again 30 minutes after LanCuoi, so moving LanCuoi
                 // back 25 minutes makes the retry happen 5 minutes from now.
@@ -215,7 +222,7 @@ namespace TaldeVan
                 return false;
             }
             DaThay = true;
-            Env.Log("🔄 đã thay launcher " + Env.Ver + " → " + ban + " (exe cũ: " + System.IO.Path.GetFileName(cu) + ")");
+            Env.Log("🔄 đã thay launcher " + Env.Ver + " → " + ban + " (exe cũ: " + Path.GetFileName(cu) + ")");
             return true;
         }
 
@@ -229,12 +236,12 @@ namespace TaldeVan
             St.Set("buoc", "chuan_bi", "chu", "Đã cập nhật TaldeVan " + ban + ", đang mở lại…", "pt", 100, "loi", "", "choi_duoc", false);
             try
             {
-                var bo = new System.Collections.Generic.List<string>();
+                var bo = new List<string>();
                 // Old restart flags are stripped before a fresh --cho-pid with this pid is added,
                 // so the new copy waits for this one to exit.
                 bo.AddRange(BoCo(Env.Args, "--thu-cap-nhat-tu", "--cho-pid", "--sach"));
-                bo.Add("--cho-pid"); bo.Add(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
-                System.Diagnostics.Process.Start(Psi(ExeFile, bo, false)).Dispose();
+                bo.Add("--cho-pid"); bo.Add(Process.GetCurrentProcess().Id.ToString());
+                Process.Start(Psi(ExeFile, bo, false)).Dispose();
             }
             catch (Exception m)
             {
@@ -246,8 +253,8 @@ namespace TaldeVan
             AppS.Dong = true;
             try { if (AppS.Ui != null) AppS.Ui.CloseFromAnyThread(); } catch { }
             // Gives the window time to close before the process exits.
-            System.Threading.Thread.Sleep(1500);
-            System.Environment.Exit(0);
+            Thread.Sleep(1500);
+            Environment.Exit(0);
             return true;
         }
 
@@ -256,10 +263,10 @@ namespace TaldeVan
             lock (AppS.VaoLk) { if (AppS.MoLai || AppS.Dong) return false; AppS.MoLai = true; }
             try
             {
-                var bo = new System.Collections.Generic.List<string>();
+                var bo = new List<string>();
                 bo.AddRange(BoCo(Env.Args, "--thu-cap-nhat-tu", "--cho-pid", "--sach"));
-                bo.Add("--cho-pid"); bo.Add(System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
-                System.Diagnostics.Process.Start(Psi(ExeFile, bo, false)).Dispose();
+                bo.Add("--cho-pid"); bo.Add(Process.GetCurrentProcess().Id.ToString());
+                Process.Start(Psi(ExeFile, bo, false)).Dispose();
             }
             catch (Exception e)
             {
@@ -268,14 +275,14 @@ namespace TaldeVan
                 return false;
             }
             Env.Log("🪪 đăng xuất ALLATEC ID trong trang game: mở lại launcher về màn đăng nhập");
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 // The delay lets the caller return before the window is closed.
-                System.Threading.Thread.Sleep(400);
+                Thread.Sleep(400);
                 AppS.Dong = true;
                 try { if (AppS.Ui != null) AppS.Ui.CloseFromAnyThread(); } catch { }
-                System.Threading.Thread.Sleep(1500);
-                System.Environment.Exit(0);
+                Thread.Sleep(1500);
+                Environment.Exit(0);
             }) { IsBackground = true, Name = "mo-lai-dang-xuat" }.Start();
             return true;
         }
@@ -283,7 +290,7 @@ namespace TaldeVan
         public static void BatVongSoat()
         {
             if (Env.Flag("--dev")) return;
-            new System.Threading.Thread(VongSoat) { IsBackground = true, Name = "soat-launcher" }.Start();
+            new Thread(VongSoat) { IsBackground = true, Name = "soat-launcher" }.Start();
         }
 
         static void VongSoat()
@@ -294,7 +301,7 @@ namespace TaldeVan
             DateTime toi = DateTime.UtcNow.AddSeconds(AppS.Slot == 1 ? 90 : 3);
             while (true)
             {
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
                 if (AppS.Dong || AppS.MoLai || DaThay) return;
                 var now = DateTime.UtcNow;
                 var lan = LanCuoi;
@@ -310,7 +317,7 @@ namespace TaldeVan
                     if (src == null) { src = AppS.Src ?? new Src(Env.Cfg["cdn"]); if (!src.Ok) break; }
                     var l = Updater.DocLatestKy(src);
                     long luc = l.Long("luc", 0);
-                    if (luc > 0 && luc < System.Threading.Interlocked.Read(ref lucMax)) { toi = now.AddMinutes(30); continue; }
+                    if (luc > 0 && luc < Interlocked.Read(ref lucMax)) { toi = now.AddMinutes(30); continue; }
                     LanCuoi = DateTime.UtcNow;
                     chay = 60;
                     if (ng > 0) Env.Log("🔄 soát nền: đọc lại được latest.json sau " + ng + " lần lỗi");
@@ -339,11 +346,11 @@ namespace TaldeVan
             if (string.IsNullOrEmpty(Env.Arg("--cho-pid")) || Env.Flag("--sach")) return false;
             try
             {
-                var bo = new System.Collections.Generic.List<string>(Env.Args); bo.Add("--sach");
-                var psi = new System.Diagnostics.ProcessStartInfo(ExeFile, string.Join(" ", System.Linq.Enumerable.Select(bo, Quote)));
+                var bo = new List<string>(Env.Args); bo.Add("--sach");
+                var psi = new ProcessStartInfo(ExeFile, string.Join(" ", bo.Select(Quote)));
                 // Started through the shell, unlike Psi, so the PyInstaller variable is not added.
                 psi.UseShellExecute = true; psi.WorkingDirectory = Env.Here;
-                using (System.Diagnostics.Process.Start(psi)) { }
+                using (Process.Start(psi)) { }
                 return true;
             }
             catch (Exception e) { Env.Log("🔄 không mở lại sạch được (" + e.GetType().Name + ": " + e.Message + "), chạy tiếp"); return false; }
@@ -355,30 +362,30 @@ namespace TaldeVan
             if (string.IsNullOrEmpty(cho) || !int.TryParse(cho, out pid)) return;
             DateTime tu = DateTime.UtcNow;
             // Waits at most 60 seconds. A pid that is missing or already gone is ignored.
-            try { using (var p = System.Diagnostics.Process.GetProcessById(pid)) p.WaitForExit(60000); } catch { }
+            try { using (var p = Process.GetProcessById(pid)) p.WaitForExit(60000); } catch { }
             Env.Log(string.Format("🔄 mở lại sau khi tự cập nhật: bản cũ (pid {0}) đã thoát sau {1:0.0} s", cho, (DateTime.UtcNow - tu).TotalSeconds));
         }
 
         public static void DonExeCu(bool lap)
         {
-            var con = new System.Collections.Generic.List<string>();
+            var con = new List<string>();
             // With lap set, it retries only the .cu* files, up to 40 passes 3 seconds apart (about
             // 2 minutes). Otherwise it makes one pass that also removes leftover download and test
             // files.
             for (int l = 0; l < (lap ? 40 : 1); l++)
             {
                 con.Clear();
-                var ds = new System.Collections.Generic.List<string>(System.IO.Directory.GetFiles(Env.Here, System.IO.Path.GetFileName(ExeFile) + ".cu*"));
+                var ds = new List<string>(Directory.GetFiles(Env.Here, Path.GetFileName(ExeFile) + ".cu*"));
                 if (!lap) ds.AddRange(new[] { Moi, Part, Pb });
                 foreach (var f in ds)
                 {
-                    try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); }
+                    try { if (File.Exists(f)) File.Delete(f); }
                     catch { con.Add(f); }
                 }
                 if (con.Count == 0) return;
-                if (lap) System.Threading.Thread.Sleep(3000);
+                if (lap) Thread.Sleep(3000);
             }
-            if (lap) Env.Log("🔄 chưa xoá được exe cũ: " + string.Join(", ", System.Linq.Enumerable.Select(con, System.IO.Path.GetFileName)) + " (lần mở sau xoá tiếp)");
+            if (lap) Env.Log("🔄 chưa xoá được exe cũ: " + string.Join(", ", con.Select(Path.GetFileName)) + " (lần mở sau xoá tiếp)");
         }
     }
 }

@@ -43,19 +43,19 @@ namespace TaldeVan {
     static Src() {
       // .NET Framework allows two connections per host by default, which is too few for parallel
       // downloads from one source.
-      System.Net.ServicePointManager.DefaultConnectionLimit = 16;
-      System.Net.ServicePointManager.Expect100Continue = false;   // một vòng chờ thừa mỗi yêu cầu
-      try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { }
+      ServicePointManager.DefaultConnectionLimit = 16;
+      ServicePointManager.Expect100Continue = false;   // một vòng chờ thừa mỗi yêu cầu
+      try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
     }
-    private static System.Net.HttpWebRequest Req(string url, int timeoutMs) {
-      var q = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+    private static HttpWebRequest Req(string url, int timeoutMs) {
+      var q = (HttpWebRequest)WebRequest.Create(url);
       q.UserAgent = UA;
       q.Timeout = timeoutMs;
       // Reads get at least 30 s, so a shorter timeout passed in only bounds the wait for the
       // response.
       q.ReadWriteTimeout = Math.Max(timeoutMs, 30000);
       q.KeepAlive = true;
-      q.AutomaticDecompression = System.Net.DecompressionMethods.None;  // tệp đã nén; nén lại thừa
+      q.AutomaticDecompression = DecompressionMethods.None;  // tệp đã nén; nén lại thừa
       q.AllowAutoRedirect = true;
       return q;
     }

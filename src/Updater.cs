@@ -615,7 +615,7 @@ namespace TaldeVan
                 if (have) { Ready("Không nối được máy chủ cập nhật. Đang vào game bằng bản có sẵn trên máy."); return; }
                 throw;
             }
-            catch (Exception e) when (e is FormatException || e is System.Text.DecoderFallbackException || e is InvalidCastException)
+            catch (Exception e) when (e is FormatException || e is DecoderFallbackException || e is InvalidCastException)
             {
                 Env.Log("latest.json không đọc được: " + e.GetType().Name + ": " + e.Message);
                 if (have) { Ready("Máy chủ cập nhật trả dữ liệu lạ. Đang vào game bằng bản có sẵn trên máy."); return; }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -61,7 +63,7 @@ namespace TaldeVan
                 case 503: return "Service Unavailable";
                 // Other codes use the enum name, for example 401 gives "Unauthorized". A code with
                 // no name gives its digits.
-                default: return ((System.Net.HttpStatusCode)c).ToString();
+                default: return ((HttpStatusCode)c).ToString();
             }
         }
 
@@ -121,7 +123,7 @@ namespace TaldeVan
 
     internal sealed class HttpServer
     {
-        System.Net.Sockets.TcpListener l;
+        TcpListener l;
         public int Port;
         public Action<HttpReq, HttpRes> Handler;
 
@@ -130,7 +132,7 @@ namespace TaldeVan
 
         // Nếu ứng dụng con bị bỏ rơi giữ một bản sao của socket (chính nó cũng là tiến trình
         // không tin cậy), một cổng nội bộ sẽ bị kẹt sống sau khi SOLVONO đã tắt.
-        static void KhongTruyen(System.Net.Sockets.Socket s)
+        static void KhongTruyen(Socket s)
         {
             // Mask 0x1 is HANDLE_FLAG_INHERIT and flags 0 clears it, so child processes do not
             // inherit this socket and keep the port alive. A failure here is ignored, and the
@@ -146,21 +148,21 @@ namespace TaldeVan
             for (int p = basePort + 10; p < basePort + 30; p++) tried.Add(p);
             foreach (int p in tried)
             {
-                System.Net.Sockets.TcpListener l = null;
+                TcpListener l = null;
                 try
                 {
-                    l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p);
+                    l = new TcpListener(IPAddress.Loopback, p);
                     // Stops another process from binding the same loopback port alongside this
                     // one. It must be set before Start binds the socket.
-                    l.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket,
-                                             System.Net.Sockets.SocketOptionName.ExclusiveAddressUse, true);
+                    l.Server.SetSocketOption(SocketOptionLevel.Socket,
+                                             SocketOptionName.ExclusiveAddressUse, true);
                     l.Start(256);
                     KhongTruyen(l.Server);
                     var h = new HttpServer { l = l, Port = p, Handler = handler };
                     new Thread(h.Loop) { IsBackground = true, Name = "may-chu-noi-bo" }.Start();
                     return h;
                 }
-                catch (System.Net.Sockets.SocketException) { if (l != null) l.Server.Close(); }
+                catch (SocketException) { if (l != null) l.Server.Close(); }
             }
             throw new InvalidOperationException("không mở được cổng nội bộ");
         }
@@ -169,12 +171,12 @@ namespace TaldeVan
         {
             while (true)
             {
-                System.Net.Sockets.TcpClient c;
+                TcpClient c;
                 // Disposing the listener ends the loop. Other accept failures skip only that one
                 // connection.
                 try { c = l.AcceptTcpClient(); }
                 catch (ObjectDisposedException) { break; }
-                catch (System.Net.Sockets.SocketException) { continue; }
+                catch (SocketException) { continue; }
                 KhongTruyen(c.Client);
                 new Thread(() => Serve(c)) { IsBackground = true }.Start();
             }
@@ -222,7 +224,7 @@ namespace TaldeVan
             }
         }
 
-        void Serve(System.Net.Sockets.TcpClient c)
+        void Serve(TcpClient c)
         {
             try
             {
@@ -270,7 +272,7 @@ namespace TaldeVan
                 }
             }
             catch (IOException) {}
-            catch (System.Net.Sockets.SocketException) {}
+            catch (SocketException) {}
             catch (ObjectDisposedException) {}
             catch (Exception e) { Env.Log("máy chủ nội bộ: " + e.GetType().Name + ": " + e.Message); }
         }
