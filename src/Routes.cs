@@ -268,7 +268,7 @@ namespace TaldeVan {
         static readonly Regex RangeRe = new Regex(@"^bytes=(\d*)-(\d*)$", RegexOptions.Compiled);
 
         static void Serve(HttpReq q, HttpRes r, SolvonoPack R, string rel) {
-            R.Info(rel, out long size, out string ct, out string enc);
+            R.Info(rel, out long size, out string ct, out string bam);
             string ext = Path.GetExtension(rel).ToLowerInvariant();
             byte[] data = null;
             LazyGv gvr = AppS.Lazy;
@@ -284,12 +284,12 @@ namespace TaldeVan {
                 // Size becomes the injected length, and "-gv1" is appended so the ETag differs
                 // from the plain page. A cached plain copy never satisfies If-None-Match for the
                 // injected one, and the reverse holds too.
-                size = data.Length; enc = enc + "-gv1";
+                size = data.Length; bam = bam + "-gv1";
             }
             // 0x40000 is 256 KiB. Big files get no-store and no ETag, so they are never answered
             // with 304.
             bool big = size >= 0x40000 || ext == ".glb" || ext == ".mp4" || ext == ".webm";
-            string etag = "\"" + enc + "\"";
+            string etag = "\"" + bam + "\"";
             string[] extra = big ? new[] { "Cache-Control", "no-store" }
                 : new[] { "ETag", etag, "Cache-Control", "no-cache" };
             if (rel == "play.html") extra = extra.Concat(new[] { "Document-Policy", "js-profiling" }).ToArray();
